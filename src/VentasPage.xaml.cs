@@ -66,6 +66,7 @@ namespace MauiApp6
             
             // 2. --- SEGUNDO: CONFIGURAR BINDINGCONTEXT ---
             this.BindingContext = _viewModel;
+            CvLineas.ItemTemplate = CreateLineaTemplate();
             CvCarrito.ItemsSource = CarritoLista;
             _tcs = tcs;
         }
@@ -547,6 +548,22 @@ namespace MauiApp6
             await Navigation.PushAsync(new HistorialVentasPage()); 
     
             if (btn != null) btn.IsEnabled = true;
+        }
+
+        private static DataTemplate CreateLineaTemplate()
+        {
+            return new DataTemplate(() =>
+            {
+                var card = new LineaCard();
+                // The card's BindingContext is its product line, so the command comes from the
+                // enclosing page's view model through an ancestor binding.
+                card.SetBinding(LineaCard.CommandProperty,
+                    new Binding("BindingContext.FiltrarPorLineaCommand",
+                        source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentPage))));
+                // "." passes the card's own product line as the filter argument.
+                card.SetBinding(LineaCard.CommandParameterProperty, new Binding("."));
+                return card;
+            });
         }
     }
 }

@@ -1,7 +1,5 @@
 using MauiApp6.Models;
 using MauiApp6.Services;
-using QuestPDF;
-using QuestPDF.Elements;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -118,7 +116,7 @@ public class VentasTouchViewModel : BindableObject
             // 1. Conexión de Lectura
             string dbPath = Path.Combine(FileSystem.AppDataDirectory, "RenreRo.db3");
             // The screen only reads, so the connection is opened read-only.
-            _dbLectura = new SQLite.SQLiteAsyncConnection(dbPath, readOnly: true);
+            _dbLectura = new SQLite.SQLiteAsyncConnection(dbPath, SQLite.SQLiteOpenFlags.ReadOnly);
 
             // 2. Cargar LÍNEAS
             var lineasDb = await _dbLectura.Table<Lineas>().ToListAsync();

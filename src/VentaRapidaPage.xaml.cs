@@ -12,7 +12,7 @@ using System.Linq; // ✅ NECESARIO PARA FIRSTORDEFAULT()
 namespace MauiApp6;
 
 [QueryProperty(nameof(VentaId), "VentaId")]
-public partial class VentasPage : ContentPage
+public partial class VentaRapidaPage : ContentPage
 {
     // --- LÓGICA PARA LAS 3 VENTAS ---
     readonly Color ColorActivo = Color.FromArgb("#10B981"); // Verde
@@ -41,6 +41,16 @@ public partial class VentasPage : ContentPage
     private IDevice _deviceRevisado;
     private CancellationTokenSource _cancelReaderPantalla;
     // --------------------------------------------------------
+
+    // --- VARIABLES DEL LECTOR BASE (el guardado en configuración) ---
+    private IAdapter _adapterBase;
+    private CancellationTokenSource _catalogReaderCts;
+    private IDevice? _deviceEncontradoBase;
+    private SqliteTransactionStore? _dbStore;
+    private DeviceStreamReader? _deviceReader;
+
+    /// <summary>True while a charge runs, so a second tap does not charge twice.</summary>
+    private bool IsLoading { get; set; }
 
     private double _ventasPorSegundo = 0;
     /// <summary>
@@ -71,7 +81,7 @@ public partial class VentasPage : ContentPage
     /// </summary>
     public string FechaActual => DateTime.Now.ToString("dd/MM/yyyy     HH:mm:ss");
 
-    public VentasPage()
+    public VentaRapidaPage()
     {
         InitializeComponent();
 
@@ -95,6 +105,7 @@ public partial class VentasPage : ContentPage
             _dbLocal = await App.GetTransaccionesDbAsync(); // Transacciones
 
             await CargarProductosAsync();
+            await RefrescarCarrito();
         }
         catch (Exception ex)
         {
@@ -117,6 +128,22 @@ public partial class VentasPage : ContentPage
             Console.WriteLine("Error al cargar productos: " + ex.Message);
         }
     }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // The reader saved in settings starts once the ticket files are open.
+        if (Preferences.Default.Get("LectorConectado", false) && _deviceReader == null)
+        {
+            _dbLocal ??= await App.GetTransaccionesDbAsync();
+            await IniciarServicioBase(Preferences.Default.Get("LectorId", string.Empty));
+        }
+    }
+
+    private static void PlayBeep() => Console.Beep();
+
+    /// <summary>Runs the work on the UI thread, where the ticket's collection lives.</summary>
+    private Task DispatchItems(Func<Task> accion) => Dispatcher.DispatchAsync(accion);
 
     // =========================================================
     // 🕰️ LÓGICA DEL CARRUSEL
@@ -154,7 +181,8 @@ public partial class VentasPage : ContentPage
     }
 
     private double _inicioCarrusel = 0;
-    public ObservableCollection<Producto> ProductosVisibles => new ObservableCollection<Producto>();
+    private readonly ObservableCollection<Producto> _productosVisibles = new ObservableCollection<Producto>();
+    public ObservableCollection<Producto> ProductosVisibles => _productosVisibles;
 
     // =========================================================
     // 🔌 LÓGICA DEL LECTOR DE PANTALLA (BLUETOOTH 2)
@@ -367,7 +395,7 @@ public partial class VentasPage : ContentPage
     private async void OnCobrarClicked(object sender, EventArgs e) => await ProcesarCobro(Carrito.ToList());
 
     // Recibe el "origen" (Pantalla o Lector)
-    private async Task ProcesarVentaDefinitiva(string codigoBarras, string origen)
+    internal async Task ProcesarVentaDefinitiva(string codigoBarras, string origen)
     {
         try
         {
@@ -379,8 +407,7 @@ public partial class VentasPage : ContentPage
             });
         } catch { }
 
-        // This lookup reads the catalog database (_db). ProcesarVentaDirecta looks codes up in
-        // _dbLocal instead.
+        // This lookup reads the catalog database (_db), as ProcesarVentaDirecta does.
         var producto = await _db.Table<Producto>()
             .Where(p => p.CodigoBarras == codigoBarras)
             .FirstOrDefaultAsync();
@@ -484,8 +511,8 @@ public partial class VentasPage : ContentPage
     // =========================================================
     private async Task ProcesarCobro(List<Producto> itemsParaImprimir)
     {
-        // An empty cart returns without charging or printing.
-        if (Carrito == null || Carrito.Count == 0) return;
+        // An empty ticket returns without charging or printing.
+        if (itemsParaImprimir == null || itemsParaImprimir.Count == 0) return;
 
         try
         {
@@ -493,6 +520,13 @@ public partial class VentasPage : ContentPage
             string tituloCompleto = string.Join(", ", Carrito.Select(x => x.Nombre));
             decimal totalPagado = Carrito.Sum(x => x.SubtotalGlobal);
             int usuarioId = Preferences.Get("UsuarioId", 1);
+
+            // 2. Cerrar el ticket: sus renglones dejan de estar activos en el archivo de transacciones
+            foreach (var item in itemsParaImprimir)
+            {
+                item.activo = false;
+                await _dbLocal.UpdateAsync(item);
+            }
 
             // 🔥 LIMPIEZA VISUAL Y LÓGICA PARA TODAS LAS CAJAS
             Carrito.Clear();
@@ -549,8 +583,8 @@ public partial class VentasPage : ContentPage
 
         try
         {
-            // ✅ USAMOS _dbLocal PARA BUSCAR Y GUARDAR
-            var producto = await _dbLocal.Table<Producto>().Where(p => p.CodigoBarras == codigo).FirstOrDefaultAsync();
+            // ✅ BUSCAMOS EN EL CATÁLOGO (_db); AccionAgregar guarda en _dbLocal
+            var producto = await _db.Table<Producto>().Where(p => p.CodigoBarras == codigo).FirstOrDefaultAsync();
 
             if (producto != null)
             {
@@ -709,7 +743,7 @@ public partial class VentasPage : ContentPage
     public async Task IniciarServicioBase(string deviceIdGuardado)
     {
         _adapterBase = CrossBluetoothLE.Current.Adapter;
-        _cancelReader = new CancellationTokenSource();
+        _catalogReaderCts = new CancellationTokenSource();
         
         if (CrossBluetoothLE.Current.State != BluetoothState.On)
         {
@@ -723,16 +757,16 @@ public partial class VentasPage : ContentPage
             
             if (bondedDevice != null)
             {
-                await IniciarLecturaSPPBase(bondedDevice);
+                await IntentarAbrirSPPBase(bondedDevice);
                 return;
             }
             
             _deviceEncontradoBase = null;
             
             await Task.WhenAll(
-                EscanearReaderBase(new Guid("0000ffe0-0000-1000-8000-00805f9b34fb")), 
-                EscanearReaderBase(new Guid("49535343-fe7d-4ae5-8fa9-9fafd205e455")), 
-                EscanearReaderBase(new Guid("0000ae30-0000-1000-8000-00805f9b34fb"))
+                EscanearLectorCatalogo(new Guid("0000ffe0-0000-1000-8000-00805f9b34fb")), 
+                EscanearLectorCatalogo(new Guid("49535343-fe7d-4ae5-8fa9-9fafd205e455")), 
+                EscanearLectorCatalogo(new Guid("0000ae30-0000-1000-8000-00805f9b34fb"))
             );
             
             // FALLBACK: cualquier dispositivo SPP sin discovery
@@ -743,7 +777,7 @@ public partial class VentasPage : ContentPage
             {
                 Debug.WriteLine($"✅ Lector ventas conectado: {_deviceEncontradoBase.Name}");
                 await _adapterBase.StopScanningForDevicesAsync();
-                await IniciarLecturaSPPBase(_deviceEncontradoBase);
+                await IntentarAbrirSPPBase(_deviceEncontradoBase);
             }
             else
             {
@@ -845,6 +879,7 @@ public partial class VentasPage : ContentPage
                 // Readings are stored through the transactions database.
                 _dbStore = new SqliteTransactionStore(_dbLocal);
                 _deviceReader = new DeviceStreamReader(_adapterBase, streamService, _dbStore);
+                _deviceReader.CodigoLeido += codigo => ProcesarVentaDefinitiva(codigo, "Lector");
 
                 bool opened = await _deviceReader.TryOpenAsync(_catalogReaderCts.Token);
                 if (opened)

@@ -1,10 +1,11 @@
 using Microsoft.Maui.ApplicationModel;
 using System.Collections.Generic;
 
-namespace MauiApp6
+namespace MauiApp6.Bascula
 {
-    public class BluetoothConnectPermission : Permissions.BasePlatformPermission
+    public class BluetoothLEPermissions : Permissions.BasePlatformPermission
     {
+#if ANDROID
         /// <summary>
         /// Both entries are runtime permissions, so the user is asked for them while the app runs
         /// rather than only at install. Scanning and connecting are granted separately, so both are
@@ -21,5 +22,6 @@ namespace MauiApp6
                 }.ToArray();
             }
         }
+#endif
     }
 }

@@ -1,0 +1,10 @@
+namespace MauiApp6
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}

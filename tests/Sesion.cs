@@ -1,0 +1,49 @@
+using Microsoft.Maui.Storage;
+using RenreRo.Host;
+using RenreRo.Servidor;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MauiApp6.Tests;
+
+/// <summary>A fresh tablet (data folder, host) and a fresh replacement server, as a user starts them.</summary>
+public sealed class Sesion : IDisposable
+{
+    public Sesion()
+    {
+        Servidor = Servidor.IniciarAsync().GetAwaiter().GetResult();
+        Carpeta = Directory.CreateTempSubdirectory("renrero-").FullName;
+        App = new Anfitrion(Carpeta);
+        Preferences.Default.Set("UrlServidor", Servidor.Url);
+    }
+
+    public Servidor Servidor { get; }
+
+    public string Carpeta { get; }
+
+    public Anfitrion App { get; }
+
+    public string Pantalla => App.Pantalla();
+
+    /// <summary>Links this tablet to the demo company and downloads its catalogue, through the screens.</summary>
+    public void VincularYSincronizar()
+    {
+        App.Tocar("Configuración");
+        App.Tocar("Vincular dispositivo");
+        App.Escribir("EntClaveEmpresa", "DEMO1234");
+        App.Tocar("Conectar Dispositivo");
+        App.Responder("Comenzar");
+        App.Tocar("Sincronización");
+        App.Tocar("Validar");
+        App.Responder("OK");
+        App.Tocar("Sincronizar catálogos");
+        App.Responder("OK");
+        App.Atras();
+    }
+
+    public void Dispose()
+    {
+        App.Dispose();
+        Servidor.DisposeAsync().AsTask().GetAwaiter().GetResult();
+    }
+}
