@@ -43,7 +43,7 @@ namespace MauiApp6
                 loadingIndicator.IsVisible = true;
 
                 using var client = new HttpClient();
-                var url = $"https://catalogo-api.example/api/lineas/catalogo";
+                var url = SyncService.Url("api/lineas/catalogo");
 
                 var response = await client.GetAsync(url);
 
@@ -117,7 +117,7 @@ namespace MauiApp6
                 int maxId = await _databaseService.GetMaxIdImagenInventarioAsync();
 
                 using var client = new HttpClient();
-                var url = $"https://catalogo-api.example/api/INventario/Imagenes/{maxId}";
+                var url = SyncService.Url($"api/INventario/Imagenes/{maxId}");
 
                 var response = await client.GetAsync(url);
 

@@ -1,3 +1,7 @@
+using MauiApp6.Pages.Configuracion;
+using Microsoft.Maui.Storage;
+using Plugin.BLE;
+
 namespace MauiApp6.Tests;
 
 public class InicioTests
@@ -6,6 +10,7 @@ public class InicioTests
     public void LaAppAbreEnInicioYDesdeAhiSeLlegaACadaPagina()
     {
         using var s = new Sesion();
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(new BasculaKunhong());
         Assert.StartsWith("=== Inicio ===", s.Pantalla);
 
         var paginas = new (string Boton, string Titulo)[]
@@ -29,5 +34,31 @@ public class InicioTests
             Assert.StartsWith($"=== {titulo} ===", s.Pantalla);
             s.App.Atras();
         }
+    }
+
+    [Fact]
+    public void ConfiguracionGuardaLosAjustesYElIdDelDispositivoSeConserva()
+    {
+        using var s = new Sesion();
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(new ImpresoraTickets("Impresora POS-80"), emparejado: true);
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(new LectorCodigos("Lector BT-2D"), emparejado: true);
+        s.App.Tocar("Configuración");
+        var id = ConfiguracionPage.ObtenerIdDispositivo();
+        Assert.Contains(id, s.Pantalla);
+
+        s.App.Elegir("PckImpresora", "Impresora POS-80");
+        s.App.Elegir("PckPapel", "58mm");
+        s.App.Elegir("PckLector", "Lector BT-2D");
+        s.App.Tocar("SwLector");
+        s.App.Tocar("SwBascula");
+        Assert.Equal(("Impresora POS-80", "58mm", true, true),
+            (Preferences.Default.Get("ImpresoraGuardada", ""), Preferences.Default.Get("TamanoPapel", ""),
+             Preferences.Default.Get("LectorConectado", false), Preferences.Default.Get("BasculaConectada", false)));
+
+        s.Reiniciar();
+        s.App.Tocar("Configuración");
+        Assert.Contains(id, s.Pantalla);
+        Assert.Contains("[PckPapel: 58mm]", s.Pantalla);
+        Assert.Contains("[SwBascula: sí]", s.Pantalla);
     }
 }

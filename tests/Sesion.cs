@@ -21,9 +21,16 @@ public sealed class Sesion : IDisposable
 
     public string Carpeta { get; }
 
-    public Anfitrion App { get; }
+    public Anfitrion App { get; private set; }
 
     public string Pantalla => App.Pantalla();
+
+    /// <summary>Closes the app and starts it again on the same tablet.</summary>
+    public void Reiniciar()
+    {
+        App.Dispose();
+        App = new Anfitrion(Carpeta);
+    }
 
     /// <summary>Links this tablet to the demo company and downloads its catalogue, through the screens.</summary>
     public void VincularYSincronizar()
@@ -38,6 +45,21 @@ public sealed class Sesion : IDisposable
         App.Responder("OK");
         App.Tocar("Sincronizar catálogos");
         App.Responder("OK");
+        App.Atras();
+    }
+
+    /// <summary>From the home page: the line and product pictures, downloaded on the sync page's picture screen.</summary>
+    public void DescargarImagenes()
+    {
+        App.Tocar("Sincronización");
+        App.Tocar("Validar");
+        App.Responder("OK");
+        App.Tocar("Descargar imágenes");
+        App.Tocar("Sinc. Líneas");
+        App.Responder("OK");
+        App.Tocar("Sinc. Inventario");
+        App.Responder("OK");
+        App.Atras();
         App.Atras();
     }
 

@@ -225,6 +225,13 @@ namespace RenreRo.Host
             return condicion();
         }
 
+        /// <summary>Waits for app work started from outside the UI (a test's call) while the UI thread keeps running.</summary>
+        public T Resultado<T>(Task<T> tarea)
+        {
+            EsperarHasta(() => tarea.IsCompleted, 30000);
+            return tarea.GetAwaiter().GetResult();
+        }
+
         // ---------------------------------------------------------
         // The screen as text
         // ---------------------------------------------------------
