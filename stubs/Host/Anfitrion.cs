@@ -158,7 +158,7 @@ namespace RenreRo.Host
                     interruptor.IsToggled = !interruptor.IsToggled;
                     break;
                 case SwipeItem accion:
-                    ((IMenuItemController)accion).Activate();
+                    ((Microsoft.Maui.ISwipeItem)accion).OnInvoked();
                     break;
                 default:
                     Tapear(elemento);
@@ -228,8 +228,14 @@ namespace RenreRo.Host
         /// <summary>Waits for app work started from outside the UI (a test's call) while the UI thread keeps running.</summary>
         public T Resultado<T>(Task<T> tarea)
         {
+            Resultado((Task)tarea);
+            return tarea.Result;
+        }
+
+        public void Resultado(Task tarea)
+        {
             EsperarHasta(() => tarea.IsCompleted, 30000);
-            return tarea.GetAwaiter().GetResult();
+            tarea.GetAwaiter().GetResult();
         }
 
         // ---------------------------------------------------------

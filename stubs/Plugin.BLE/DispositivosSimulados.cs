@@ -155,8 +155,8 @@ namespace Plugin.BLE
             get { lock (_recibido) return _recibido.ToArray(); }
         }
 
-        /// <summary>What came out on paper (ESC/POS text is Latin-1).</summary>
-        public string Texto => Encoding.Latin1.GetString(Recibido);
+        /// <summary>What came out on paper: the Latin-1 text, without the ESC/POS commands (initialise, cut).</summary>
+        public string Texto => Encoding.Latin1.GetString(Recibido).Replace("\u001B@", "").Replace("\u001DV\0", "");
     }
 
     /// <summary>Barcode reader on a serial-over-BLE service: sends each code it reads, ended by CR.</summary>
