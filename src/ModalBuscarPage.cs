@@ -13,7 +13,8 @@ namespace MauiApp6
         {
         }
 
-        private VentaRapidaPage? Venta => Navigation.NavigationStack.OfType<VentaRapidaPage>().LastOrDefault();
+        /// <summary>The quick-sale page under this modal, in the window's navigation.</summary>
+        private VentaRapidaPage? Venta => Application.Current?.Windows[0].Page?.Navigation.NavigationStack.OfType<VentaRapidaPage>().LastOrDefault();
 
         protected override Task<List<Producto>> BuscarAsync(string texto) =>
             Venta?.ObtenerProductosCatalogo(texto) ?? Task.FromResult(new List<Producto>());
