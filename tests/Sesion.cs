@@ -25,6 +25,16 @@ public sealed class Sesion : IDisposable
 
     public string Pantalla => App.Pantalla();
 
+    /// <summary>Points the app at an address where no server answers.</summary>
+    public void SinServidor()
+    {
+        var puerto = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        puerto.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)puerto.LocalEndpoint).Port}";
+        puerto.Stop();
+        Preferences.Default.Set("UrlServidor", url);
+    }
+
     /// <summary>Closes the app and starts it again on the same tablet.</summary>
     public void Reiniciar()
     {
