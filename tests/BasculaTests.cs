@@ -1,0 +1,85 @@
+using Android.Hardware.Usb;
+using Microsoft.Maui.Storage;
+using Plugin.BLE;
+
+namespace MauiApp6.Tests;
+
+public class BasculaTests
+{
+    [Fact]
+    public void PesoKunhongSeConectaYMuestraKilosOGramosHastaPerderLaConexion()
+    {
+        var bascula = new BasculaKunhong();
+        using var s = new Sesion();
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(bascula);
+        s.App.Tocar("Configuración");
+        s.App.Tocar("Probar báscula KUNHONG");
+        Assert.Contains("Estado: ¡Conectado! Leyendo peso...", s.Pantalla);
+
+        bascula.MostrarPeso("250g");
+        s.App.Esperar(50);
+        Assert.Contains("\n0.250\n", s.Pantalla);
+        bascula.MostrarPeso("ST,+1.5Kg");
+        s.App.Esperar(50);
+        Assert.Contains("\n1.500\n", s.Pantalla);
+
+        s.App.Atras();
+        s.App.Tocar("Probar báscula KUNHONG");
+        Assert.Contains("Estado: Ya conectado a la báscula.", s.Pantalla);
+
+        CrossBluetoothLE.Radio.Adapter.SacarDeAlcance(bascula);
+        s.App.Esperar(50);
+        Assert.Contains("Error: Báscula apagada o fuera de rango.\n", s.Pantalla);
+        Assert.Contains("\n0.000\n", s.Pantalla);
+    }
+
+    [Fact]
+    public void ConfigurarBasculaEscaneaVinculaYPruebaEnVivo()
+    {
+        var bascula = new BasculaKunhong("KUNHONG40-67E");
+        using var s = new Sesion();
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(bascula);
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(new BasculaKunhong("kunhong-02"));
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(new ImpresoraTickets("Impresora POS-80"));
+        s.App.Tocar("Configuración");
+        s.App.Tocar("Configurar báscula");
+        Assert.Contains("Báscula Vinculada Actualmente:\nNinguna", s.Pantalla);
+
+        s.App.Tocar("ESCANEAR DISPOSITIVOS");
+        Assert.Contains("(VOLVER A ESCANEAR)", s.Pantalla);
+        Assert.Equal(2, s.Pantalla.Split('\n').Count(l => l.StartsWith("- ")));
+        Assert.DoesNotContain("Impresora", s.Pantalla);
+
+        s.App.Tocar("VINCULAR");
+        Assert.Equal((bascula.Id.ToString(), "KUNHONG40-67E", "KUNHONG40-67E"),
+            (Preferences.Default.Get("BasculaId", ""), Preferences.Default.Get("BasculaNombre", ""), Preferences.Default.Get("BasculaGuardada", "")));
+        Assert.Contains("Báscula Vinculada Actualmente:\nKUNHONG40-67E", s.Pantalla);
+        Assert.Contains("Prueba en vivo\nEstado: ¡Conectado! Leyendo peso...\n0.000 kg", s.Pantalla);
+        bascula.MostrarPeso("0.42Kg");
+        s.App.Esperar(50);
+        Assert.Contains("0.420 kg", s.Pantalla);
+    }
+
+    [Fact]
+    public void BasculaUsbPidePermisoSeAbreYLeeElPeso()
+    {
+        using var s = new Sesion();
+        s.App.Tocar("Configuración");
+        s.App.Tocar("Báscula USB Rhino");
+        s.App.Tocar("1. CONECTAR BÁSCULA");
+        Assert.Equal("Aviso USB: No se encontró la báscula físicamente conectada.", s.App.Alertas.Last());
+        s.App.Responder("OK");
+
+        var rhino = new BasculaRhino { Peso = 12.5m };
+        UsbManager.Instancia.Conectar(rhino);
+        s.App.Tocar("1. CONECTAR BÁSCULA");
+        Assert.False(s.App.HayAlertaPendiente);
+        Assert.True(UsbManager.Instancia.HasPermission(rhino));
+        s.App.Tocar("1. CONECTAR BÁSCULA");
+        Assert.Equal("Éxito: Báscula Rhino conectada a 9600 baudios. ¡Lista para pesar!", s.App.Alertas.Last());
+        s.App.Responder("OK");
+
+        s.App.Tocar("2. LEER PESO (Comando 'P')");
+        Assert.True(s.App.EsperarHasta(() => s.Pantalla.Contains("12.500 kg")));
+    }
+}
