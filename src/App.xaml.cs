@@ -34,9 +34,9 @@ namespace MauiApp6
         public static Task<SQLiteAsyncConnection> GetCatalogoDbAsync() =>
             BaseDatos.AbrirAsync(BaseDatos.Catalogo, typeof(Producto), typeof(Venta));
 
-        /// <summary>The quick-sale screen's open tickets.</summary>
+        /// <summary>The quick-sale screen's open tickets, and the codes its reader sent.</summary>
         public static Task<SQLiteAsyncConnection> GetTransaccionesDbAsync() =>
-            BaseDatos.AbrirAsync(BaseDatos.Transacciones, typeof(Producto));
+            BaseDatos.AbrirAsync(BaseDatos.Transacciones, typeof(Producto), typeof(Venta));
 
     }
 }

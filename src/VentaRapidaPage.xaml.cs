@@ -140,7 +140,13 @@ public partial class VentaRapidaPage : ContentPage
         }
     }
 
+#if ANDROID
+    private static readonly Android.Media.ToneGenerator Pitido = new(Android.Media.Stream.Notification, 100);
+
+    private static void PlayBeep() => Pitido.StartTone(Android.Media.Tone.PropBeep, 150);
+#else
     private static void PlayBeep() => Console.Beep();
+#endif
 
     /// <summary>Runs the work on the UI thread, where the ticket's collection lives.</summary>
     private Task DispatchItems(Func<Task> accion) => Dispatcher.DispatchAsync(accion);

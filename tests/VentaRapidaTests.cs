@@ -33,8 +33,7 @@ public class VentaRapidaTests
         Assert.Contains("Producto 27", s.Pantalla);
         Assert.DoesNotContain("Producto 26", s.Pantalla);
 
-        s.App.Esperar(3000);
-        Assert.Contains("Producto 26", s.Pantalla);
+        Assert.True(s.App.EsperarHasta(() => s.Pantalla.Contains("Producto 26")));
         Assert.DoesNotContain("Producto 02", s.Pantalla);
     }
 

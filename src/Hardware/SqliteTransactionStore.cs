@@ -10,10 +10,7 @@ namespace MauiApp6.Hardware
 
         public SqliteTransactionStore(SQLiteAsyncConnection db) => _db = db;
 
-        public async Task GuardarLecturaAsync(string codigo)
-        {
-            await _db.CreateTableAsync<Venta>();
-            await _db.InsertAsync(new Venta { CodigoBarras = codigo, FechaVenta = DateTime.Now });
-        }
+        public Task<int> GuardarLecturaAsync(string codigo) =>
+            _db.InsertAsync(new Venta { CodigoBarras = codigo, FechaVenta = DateTime.Now });
     }
 }

@@ -255,9 +255,6 @@ namespace RenreRo.Host
             return texto.ToString();
         }
 
-        /// <summary>The text of everything on screen, for checks.</summary>
-        public string TextoPantalla => Pantalla();
-
         private void Dibujar(Element elemento, StringBuilder texto)
         {
             if (elemento is VisualElement { IsVisible: false }) return;
@@ -369,6 +366,7 @@ namespace RenreRo.Host
         public void Dispose()
         {
             Toast.Mostrado -= OnToast;
+            Bucle.Detenido = true;
             SynchronizationContext.SetSynchronizationContext(null);
         }
     }

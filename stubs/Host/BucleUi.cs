@@ -20,6 +20,9 @@ namespace RenreRo.Host
 
         public bool EnHiloUi => Thread.CurrentThread == Hilo;
 
+        /// <summary>Set when the app is closed: its timers stop.</summary>
+        public bool Detenido { get; set; }
+
         public override void Post(SendOrPostCallback d, object? state) => _cola.Add((d, state, false));
 
         public void PostTimer(Action tick) => _cola.Add((_ => tick(), null, true));
@@ -116,12 +119,23 @@ namespace RenreRo.Host
             public void Start()
             {
                 Stop();
-                _timer = new Timer(_ => _bucle.PostTimer(() =>
+                _timer = new Timer(_ => Sonar(), null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
+            }
+
+            /// <summary>Each tick runs on the UI thread; a closed app's timers stop.</summary>
+            private void Sonar()
+            {
+                if (_bucle.Detenido)
+                {
+                    Stop();
+                    return;
+                }
+                _bucle.PostTimer(() =>
                 {
                     if (!IsRunning) return;
                     if (!IsRepeating) Stop();
                     Tick?.Invoke(this, EventArgs.Empty);
-                }), null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
+                });
             }
 
             public void Stop()
