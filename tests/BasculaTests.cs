@@ -58,6 +58,11 @@ public class BasculaTests
         bascula.MostrarPeso("0.42Kg");
         s.App.Esperar(50);
         Assert.Contains("0.420 kg", s.Pantalla);
+
+        s.App.Tocar("VINCULAR", 2);
+        Assert.Equal(Plugin.BLE.Abstractions.DeviceState.Disconnected, bascula.State);
+        Assert.Contains("Báscula Vinculada Actualmente:\nkunhong-02", s.Pantalla);
+        Assert.Contains("Prueba en vivo\nEstado: ¡Conectado! Leyendo peso...\n0.000 kg", s.Pantalla);
     }
 
     [Fact]
