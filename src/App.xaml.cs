@@ -37,6 +37,5 @@ namespace MauiApp6
         /// <summary>The quick-sale screen's open tickets, and the codes its reader sent.</summary>
         public static Task<SQLiteAsyncConnection> GetTransaccionesDbAsync() =>
             BaseDatos.AbrirAsync(BaseDatos.Transacciones, typeof(Producto), typeof(Venta));
-
     }
 }
