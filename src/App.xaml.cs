@@ -30,6 +30,9 @@ namespace MauiApp6
             return new Window(new AppShell());
         }
 
+        /// <summary>A page or service registered in MauiProgram, for the pages that open others.</summary>
+        internal static T Servicio<T>() where T : notnull => Current!.Handler!.MauiContext!.Services.GetRequiredService<T>();
+
         /// <summary>The quick-sale screen's view of the catalogue, where it also records its scans.</summary>
         public static Task<SQLiteAsyncConnection> GetCatalogoDbAsync() =>
             BaseDatos.AbrirAsync(BaseDatos.Catalogo, typeof(Producto), typeof(Venta));

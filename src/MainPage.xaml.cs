@@ -11,9 +11,7 @@ namespace MauiApp6
             InitializeComponent();
         }
 
-        private static T Servicio<T>() where T : notnull => Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<T>();
-
-        private async void OnVentasTapped(object sender, EventArgs e) => await Navigation.PushAsync(Servicio<VentasPage>());
+        private async void OnVentasTapped(object sender, EventArgs e) => await Navigation.PushAsync(App.Servicio<VentasPage>());
 
         private async void OnVentaRapidaTapped(object sender, EventArgs e) => await Navigation.PushAsync(new VentaRapidaPage());
 

@@ -56,11 +56,9 @@ namespace MauiApp6.Pages.Configuracion
 
         private void OnBasculaToggled(object sender, ToggledEventArgs e) => Preferences.Default.Set("BasculaConectada", e.Value);
 
-        private static T Servicio<T>() where T : notnull => Application.Current!.Handler!.MauiContext!.Services.GetRequiredService<T>();
+        private async void OnConfigurarBasculaTapped(object sender, EventArgs e) => await Navigation.PushAsync(App.Servicio<ConfigurarBasculaPage>());
 
-        private async void OnConfigurarBasculaTapped(object sender, EventArgs e) => await Navigation.PushAsync(Servicio<ConfigurarBasculaPage>());
-
-        private async void OnPesoKunhongTapped(object sender, EventArgs e) => await Navigation.PushAsync(Servicio<PesoKunhong>());
+        private async void OnPesoKunhongTapped(object sender, EventArgs e) => await Navigation.PushAsync(App.Servicio<PesoKunhong>());
 
         private async void OnBasculaUsbTapped(object sender, EventArgs e) => await Navigation.PushAsync(new PruebaBasculaPage());
 
