@@ -46,8 +46,9 @@ public partial class EditarPrecioPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        // Primero cargamos las líneas
-        await CargarLineas();
+        // Primero cargamos las líneas, solo la primera vez: al volver de la galería se conserva la elegida
+        if (PckLinea.ItemsSource == null)
+            await CargarLineas();
 
         // Esperar un momento y seleccionar el precio 1
         await Task.Delay(100);

@@ -24,6 +24,7 @@ namespace MauiApp6
             await Navigation.PushModalAsync(new BusquedaRapidaPage(productos, async producto =>
             {
                 await Navigation.PopModalAsync();
+                producto.ImgSource = (await App.Database.GetImagenesInventarioAsync()).FirstOrDefault(i => i.IdImagen == producto.IdImagen)?.ImgSource;
                 await Navigation.PushAsync(new EditarPrecioPage(producto));
             }));
         }

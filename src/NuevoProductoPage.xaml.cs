@@ -16,7 +16,9 @@ public partial class NuevoProductoPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
-        await CargarLineas();
+        // Solo la primera vez: al volver de la galería se conserva la línea elegida.
+        if (PckLinea.ItemsSource == null)
+            await CargarLineas();
     }
 
     private async Task CargarLineas()

@@ -59,12 +59,13 @@ public class ProductosTests
         Assert.Equal("Atención: El código y la descripción son obligatorios.", s.App.Alertas.Last());
         s.App.Responder("OK");
 
+        s.App.Elegir("PckLinea", "Bebidas");
         s.App.Tocar("Seleccionar de Galería");
         s.App.Escribir("SbhGaleria", "sab");
         s.App.Elegir("CvGaleria", "Sabritas");
+        Assert.Contains("[PckLinea: Bebidas]", s.Pantalla);
         s.App.Escribir("TxtCodigo", "750100");
         s.App.Escribir("TxtDescripcion", " pAPAS Sabritas 45G ");
-        s.App.Elegir("PckLinea", "Bebidas");
         s.App.Escribir("TxtCosto", "10.5");
         s.App.Escribir("TxtP1", "15");
         s.App.Escribir("TxtP2", "no");
@@ -82,12 +83,19 @@ public class ProductosTests
     {
         using var s = new Sesion();
         s.VincularYSincronizar();
+        s.DescargarImagenes();
         s.App.Tocar("Editar producto");
         s.App.Escribir("SbBuscar", "agua");
         Assert.DoesNotContain("Coca cola", s.Pantalla);
         s.App.Elegir("CvProductos", "Agua");
         Assert.Contains("[PckLinea: Bebidas]", s.Pantalla);
         Assert.Contains("[TxtP1: 12", s.Pantalla);
+        Assert.Contains("Imagen actual", s.Pantalla);
+
+        s.App.Elegir("PckLinea", "Granel");
+        s.App.Tocar("Seleccionar de Galería");
+        s.App.Elegir("CvGaleria", "Sabritas");
+        Assert.Contains("[PckLinea: Granel]", s.Pantalla);
 
         s.App.Escribir("TxtP3", "diez");
         s.App.Tocar("Guardar Cambios");
@@ -101,7 +109,7 @@ public class ProductosTests
         Assert.Equal("✅ Producto actualizado correctamente", s.App.Toasts.Single());
         Assert.StartsWith("=== Inicio ===", s.Pantalla);
         var p = s.App.Resultado(App.Database.GetProductoByIdAsync(2));
-        Assert.Equal(("Agua natural 1l", 9.5m, false), (p.Descripcion, p.Precio3, p.Sincronizado));
+        Assert.Equal(("Agua natural 1l", 9.5m, false, 2, (int?)3), (p.Descripcion, p.Precio3, p.Sincronizado, p.IdLinea, p.IdImagen));
     }
 
     [Fact]
