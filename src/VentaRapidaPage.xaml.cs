@@ -140,6 +140,14 @@ public partial class VentaRapidaPage : ContentPage
         }
     }
 
+    /// <summary>The reader stops while the screen is not shown; OnAppearing starts it again.</summary>
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        _catalogReaderCts?.Cancel();
+        _deviceReader = null;
+    }
+
 #if ANDROID
     private static readonly Android.Media.ToneGenerator Pitido = new(Android.Media.Stream.Notification, 100);
 
@@ -463,12 +471,12 @@ public partial class VentaRapidaPage : ContentPage
         catch (Exception ex) { await DisplayAlert("Error", ex.Message, "OK"); }
     }
 
-    private void OnBorrarProductoClicked(object sender, EventArgs e)
+    private async void OnBorrarProductoClicked(object sender, EventArgs e)
     {
         var parametro = (sender as ImageButton)?.CommandParameter ?? (sender as Button)?.CommandParameter;
-        // Only the list on screen changes here. No database row is touched.
-        if (parametro is Producto p) Carrito.Remove(p);
-        ActualizarTotalesUI();
+        // The row leaves the ticket file, as AccionDescontar deletes it.
+        if (parametro is Producto p) await _dbLocal.DeleteAsync(p);
+        await RefrescarCarrito();
     }
 
     // =========================================================

@@ -29,7 +29,7 @@ public class VentaRapidaTests
         var productos = Enumerable.Range(1, 32).Select(i => new Producto { IdInventario = i, CodigoBarras = $"C{i}", Nombre = $"Producto {i:00}" }).ToList();
         s.App.Resultado(App.Database.GuardarCatalogoAsync(new List<Lineas>(), productos, new List<Clientes>()));
         s.App.Tocar("Venta rápida");
-        Assert.Contains("Producto 32", s.Pantalla);
+        Assert.True(s.App.EsperarHasta(() => s.Pantalla.Contains("Producto 32")));
         Assert.Contains("Producto 27", s.Pantalla);
         Assert.DoesNotContain("Producto 26", s.Pantalla);
 
@@ -70,15 +70,22 @@ public class VentaRapidaTests
         lector.Escanear("7501000111206");
         Assert.True(s.App.EsperarHasta(() => s.Servidor.Datos.Escaneos.Count == 1));
         Assert.Contains("Agua natural 1l\n  1 x $12.00", s.Pantalla);
+
+        s.App.Atras();
+        s.App.Tocar("Venta rápida");
+        lector.Escanear("7501000111206");
+        Assert.True(s.App.EsperarHasta(() => s.Servidor.Datos.Escaneos.Count == 2));
+        s.App.Esperar(300);
+        Assert.Contains("Agua natural 1l\n  2 x $12.00", s.Pantalla);
         var catalogo = s.App.Resultado(App.GetCatalogoDbAsync());
         Assert.Equal("7501000111206", s.App.Resultado(catalogo.Table<Venta>().FirstAsync()).CodigoBarras);
 
         lector.Escanear("555");
         Assert.True(s.App.EsperarHasta(() => s.App.HayAlertaPendiente));
         Assert.Equal("No encontrado: Producto con código 555 no existe", s.App.Alertas.Last());
-        Assert.True(s.App.EsperarHasta(() => s.Servidor.Datos.Escaneos.Count == 2));
+        Assert.True(s.App.EsperarHasta(() => s.Servidor.Datos.Escaneos.Count == 3));
         var escaneos = s.Servidor.Datos.Escaneos.Select(e => ((string)e["codigoBarras"]!, (bool)e["encontrado"]!, (int)e["idEmpresa"]!));
-        Assert.Equal(new[] { ("7501000111206", true, 1), ("555", false, 1) }, escaneos);
+        Assert.Equal(new[] { ("7501000111206", true, 1), ("7501000111206", true, 1), ("555", false, 1) }, escaneos);
     }
 
     [Fact]
@@ -92,13 +99,16 @@ public class VentaRapidaTests
         Assert.Contains("$48.00\n(1)", s.Pantalla);
         s.App.Tocar("-", 3);
         Assert.Contains("Coca cola 600ml\n  1 x $18.00", s.Pantalla);
+        s.App.Tocar("Borrar", 2);
+        Assert.Contains("$18.00\n(1)", s.Pantalla);
         s.App.Tocar("2");
         s.App.Tocar("+", 1);
         Assert.Contains("$32.00\n(1)", s.Pantalla);
 
         s.App.Atras();
         s.App.Tocar("Venta rápida");
-        Assert.Contains("$30.00\n(1)", s.Pantalla);
+        Assert.Contains("$18.00\n(1)", s.Pantalla);
+        Assert.DoesNotContain("Agua natural 1l\n  1 x", s.Pantalla);
         s.App.Tocar("2");
         Assert.Contains("Frijol a granel\n  1 x $32.00", s.Pantalla);
         s.App.Tocar("-", 1);
@@ -122,7 +132,7 @@ public class VentaRapidaTests
         s.App.Tocar("2");
         s.App.Tocar("+", 3);
         s.App.Tocar("+", 2);
-        s.App.Tocar("Transferencia");
+        s.App.Tocar("Venta 2: Transferencia");
         Assert.Contains("$32.00\n(1)", s.Pantalla);
         Assert.Empty(Renglones(s, 2));
         Assert.True(s.App.EsperarHasta(() => Impreso(impresora, "TOTAL", "$30.00")));

@@ -41,6 +41,7 @@ namespace MauiApp6.Hardware
                 if (datos == null) return false;
 
                 datos.ValueUpdated += OnDatosRecibidos;
+                token.Register(() => datos.ValueUpdated -= OnDatosRecibidos);
                 await datos.StartUpdatesAsync(token);
                 return true;
             }
