@@ -78,9 +78,7 @@ public class BasculaTests
         var rhino = new BasculaRhino { Peso = 12.5m };
         UsbManager.Instancia.Conectar(rhino);
         s.App.Tocar("1. CONECTAR BÁSCULA");
-        Assert.False(s.App.HayAlertaPendiente);
         Assert.True(UsbManager.Instancia.HasPermission(rhino));
-        s.App.Tocar("1. CONECTAR BÁSCULA");
         Assert.Equal("Éxito: Báscula Rhino conectada a 9600 baudios. ¡Lista para pesar!", s.App.Alertas.Last());
         s.App.Responder("OK");
 

@@ -1,3 +1,4 @@
+using MauiApp6.Models;
 using MauiApp6.Pages.Configuracion;
 using Microsoft.Maui.Storage;
 using Plugin.BLE;
@@ -56,9 +57,19 @@ public class InicioTests
              Preferences.Default.Get("LectorConectado", false), Preferences.Default.Get("BasculaConectada", false)));
 
         s.Reiniciar();
+        var lector = new LectorCodigos("Lector BT-2D");
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(lector, emparejado: true);
+        s.App.Resultado(App.Database.GuardarCatalogoAsync(new List<Lineas>(),
+            new List<Producto> { new Producto { IdInventario = 1, CodigoBarras = "C1", Nombre = "Producto 01", Precio1 = 5m } }, new List<Clientes>()));
         s.App.Tocar("Configuración");
         Assert.Contains(id, s.Pantalla);
         Assert.Contains("[PckPapel: 58mm]", s.Pantalla);
         Assert.Contains("[SwBascula: sí]", s.Pantalla);
+        Assert.Contains("[PckLector: Lector BT-2D]", s.Pantalla);
+
+        s.App.Atras();
+        s.App.Tocar("Venta rápida");
+        lector.Escanear("C1");
+        Assert.True(s.App.EsperarHasta(() => s.Pantalla.Contains("Producto 01\n  1 x $5.00")));
     }
 }

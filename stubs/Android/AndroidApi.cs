@@ -1,20 +1,62 @@
 // Stand-in for the parts of the Android API that the app calls (Activity, Context, Intent, PendingIntent,
-// ScreenOrientation, UsbManager, UsbDevice). There is no Android here: the USB bus is a list of simulated
-// devices that the host or a test plugs in.
+// BroadcastReceiver, ScreenOrientation, UsbManager, UsbDevice). There is no Android here: the USB bus is a
+// list of simulated devices that the host or a test plugs in.
 namespace Android.Content
 {
     public class Context
     {
         public const string UsbService = "usb";
 
+        private static readonly List<(Context Contexto, BroadcastReceiver Receptor, IntentFilter Filtro)> Receptores = new();
+
         public object? GetSystemService(string nombre) => nombre == UsbService ? Android.Hardware.Usb.UsbManager.Instancia : null;
+
+        public Intent? RegisterReceiver(BroadcastReceiver? receiver, IntentFilter? filter, ReceiverFlags flags)
+        {
+            Receptores.Add((this, receiver!, filter!));
+            return null;
+        }
+
+        /// <summary>What Android does with a broadcast: each receiver registered for its action gets it.</summary>
+        internal static void Difundir(Intent intent)
+        {
+            foreach (var (contexto, receptor, _) in Receptores.Where(r => r.Filtro.HasAction(intent.Action)).ToList())
+                receptor.OnReceive(contexto, intent);
+        }
+    }
+
+    [Flags]
+    public enum ReceiverFlags { NotExported = 4 }
+
+    public abstract class BroadcastReceiver
+    {
+        public abstract void OnReceive(Context? context, Intent? intent);
+    }
+
+    public class IntentFilter
+    {
+        private readonly string _action;
+
+        public IntentFilter(string action) => _action = action;
+
+        public bool HasAction(string? action) => action == _action;
     }
 
     public class Intent
     {
+        private readonly Dictionary<string, bool> _extras = new();
+
         public Intent(string action) => Action = action;
 
         public string Action { get; }
+
+        public Intent PutExtra(string name, bool value)
+        {
+            _extras[name] = value;
+            return this;
+        }
+
+        public bool GetBooleanExtra(string? name, bool defaultValue) => name != null && _extras.TryGetValue(name, out var valor) ? valor : defaultValue;
     }
 }
 
@@ -93,10 +135,13 @@ namespace Android.Hardware.Usb
 
     /// <summary>
     /// The USB bus: devices plugged in, and the permissions the user granted. Asking for permission stands
-    /// for the user accepting Android's dialog, so the next attempt finds it granted.
+    /// for the user accepting Android's dialog: it is granted and the pending intent is broadcast with
+    /// the granted extra.
     /// </summary>
     public class UsbManager
     {
+        public const string ExtraPermissionGranted = "permission";
+
         public static UsbManager Instancia { get; private set; } = new();
 
         private readonly Dictionary<string, UsbDevice> _dispositivos = new();
@@ -106,7 +151,11 @@ namespace Android.Hardware.Usb
 
         public bool HasPermission(UsbDevice device) => _permitidos.Contains(device);
 
-        public void RequestPermission(UsbDevice device, Android.App.PendingIntent pendingIntent) => _permitidos.Add(device);
+        public void RequestPermission(UsbDevice device, Android.App.PendingIntent pendingIntent)
+        {
+            _permitidos.Add(device);
+            Android.Content.Context.Difundir(new Android.Content.Intent(pendingIntent.Intent.Action).PutExtra(ExtraPermissionGranted, true));
+        }
 
         public UsbDeviceConnection? OpenDevice(UsbDevice device) =>
             _permitidos.Contains(device) && _dispositivos.ContainsValue(device) ? new UsbDeviceConnection(device) : null;

@@ -16,7 +16,8 @@ namespace Plugin.BLE
             Name = nombre;
         }
 
-        public Guid Id { get; } = Guid.NewGuid();
+        /// <summary>Made from the name, as a real device's comes from its fixed address: the same on every start.</summary>
+        public Guid Id => new(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(Name)));
 
         public string Name { get; }
 

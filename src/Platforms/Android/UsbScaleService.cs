@@ -24,6 +24,9 @@ namespace MauiApp6.Platforms.Android
         public UsbScaleService()
         {
             _usbManager = (UsbManager)Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.GetSystemService(Context.UsbService);
+            // The receiver is registered once: it opens whichever instance is the latest.
+            if (Instance == null)
+                Microsoft.Maui.ApplicationModel.Platform.CurrentActivity.RegisterReceiver(new UsbPermissionReceiver(), new IntentFilter(ActionUsbPermission), ReceiverFlags.NotExported);
             // The last constructed instance replaces any earlier one as Instance.
             Instance = this;
         }
@@ -40,8 +43,8 @@ namespace MauiApp6.Platforms.Android
                 return;
             }
 
-            // Without permission the request is asked for and the method returns; a receiver for
-            // this action has to call AbrirConexion once the user grants it.
+            // Without permission the request is asked for and the method returns; UsbPermissionReceiver
+            // calls AbrirConexion once the user grants it.
             if (!_usbManager.HasPermission(_device))
             {
                 var intent = new Intent(ActionUsbPermission);
