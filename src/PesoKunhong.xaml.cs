@@ -17,19 +17,19 @@ namespace MauiApp6
             InitializeComponent();
             _basculaService = basculaService;
             _tcs = tcs;
-
-            _basculaService.EstadoCambiado += OnEstadoCambiado;
-            _basculaService.PesoRecibido += OnPesoRecibido;
         }
 
         protected override async void OnAppearing()
         {
             base.OnAppearing();
+            // Attached on every appearance, since OnDisappearing detaches them.
+            _basculaService.EstadoCambiado += OnEstadoCambiado;
+            _basculaService.PesoRecibido += OnPesoRecibido;
             // Connecting is attempted only after permission is granted, because Bluetooth calls
             // would fail without it.
             if (await CheckAndRequestBluetoothPermissions())
             {
-                await _basculaService.ConectarAsync("KUNHONG40-67E");
+                await _basculaService.ConectarAsync(Preferences.Default.Get("BasculaGuardada", "KUNHONG40-67E"));
             }
             else
             {

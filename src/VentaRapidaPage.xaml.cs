@@ -132,6 +132,7 @@ public partial class VentaRapidaPage : ContentPage
     protected override async void OnAppearing()
     {
         base.OnAppearing();
+        _timerCarrusel?.Start();
         // The reader saved in settings starts once the ticket files are open.
         if (Preferences.Default.Get("LectorConectado", false) && _deviceReader == null)
         {
@@ -140,10 +141,11 @@ public partial class VentaRapidaPage : ContentPage
         }
     }
 
-    /// <summary>The reader stops while the screen is not shown; OnAppearing starts it again.</summary>
+    /// <summary>The reader and the carousel stop while the screen is not shown; OnAppearing starts them again.</summary>
     protected override void OnDisappearing()
     {
         base.OnDisappearing();
+        _timerCarrusel?.Stop();
         _catalogReaderCts?.Cancel();
         _deviceReader = null;
     }
@@ -164,7 +166,7 @@ public partial class VentaRapidaPage : ContentPage
     // =========================================================
     private void StartRelojCarrusel()
     {
-        var timer = Dispatcher.CreateTimer();
+        var timer = _timerCarrusel = Dispatcher.CreateTimer();
         timer.Interval = TimeSpan.FromMilliseconds(50);
         timer.Tick += (s, e) =>
         {
@@ -176,6 +178,9 @@ public partial class VentaRapidaPage : ContentPage
             // or 0.4 per second, so a full page of 6 scrolls past in 15 seconds.
             _ventasPorSegundo = (_ventasPorPagina * 0.050) / 15.0;
 
+            // Products that left the window are taken off, so only the current page is shown.
+            var ventana = Enumerable.Range(0, (int)_ventasPorPagina).Select(i => _catalogoProductos[((int)_inicioCarrusel + i) % _catalogoProductos.Count]).ToList();
+            foreach (var fuera in _productosVisibles.Except(ventana).ToList()) _productosVisibles.Remove(fuera);
             for (int i = 0; i < _ventasPorPagina; i++)
             {
                 // The int cast drops the fractional part of the start, so the visible window moves
@@ -194,6 +199,7 @@ public partial class VentaRapidaPage : ContentPage
         timer.Start();
     }
 
+    private IDispatcherTimer? _timerCarrusel;
     private double _inicioCarrusel = 0;
     private readonly ObservableCollection<Producto> _productosVisibles = new ObservableCollection<Producto>();
     public ObservableCollection<Producto> ProductosVisibles => _productosVisibles;
@@ -261,11 +267,11 @@ public partial class VentaRapidaPage : ContentPage
     {
         try
         {
-            var streamService = device.GetServiceAsync(SppUuids.Service).GetAwaiter().GetResult();
+            var streamService = await device.GetServiceAsync(SppUuids.Service);
             
             if (streamService == null)
             {
-                var services = device.GetServicesAsync().GetAwaiter().GetResult();
+                var services = await device.GetServicesAsync();
                 streamService = services.FirstOrDefault(s => s.Id == SppUuids.Service);
             }
 
@@ -331,14 +337,14 @@ public partial class VentaRapidaPage : ContentPage
         try
         {
             // ✅ USAMOS _dbLocal AQUÍ
-            Carrito.Clear();
             // The cart always comes from stored rows of the active sale (ConceptoTicket) that are
             // still marked activo. Nothing else in memory survives a refresh.
             var items = await _dbLocal.Table<Producto>().Where(p => p.ConceptoTicket == _ventaActualId && p.activo == true).ToListAsync();
+            Carrito.Clear();
             foreach (var it in items) Carrito.Add(it);
             ActualizarTotalesUI();
         }
-        catch { }
+        catch (Exception ex) { await DisplayAlert("Error", ex.Message, "OK"); }
     }
 
     private async void OnAgregarProductoRapido(object sender, EventArgs e)
@@ -603,7 +609,6 @@ public partial class VentaRapidaPage : ContentPage
             if (producto != null)
             {
                 await DispatchItems(() => AccionAgregar(producto));
-                PlayBeep();
             }
             else if (isMainThread)
             {

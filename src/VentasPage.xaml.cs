@@ -460,9 +460,9 @@ namespace MauiApp6
                     await App.Database.SaveAbonoAsync(abonoAutomatico);
                 }
 
-                // The sale total is added to the customer balance after the sale and any abono
-                // have been written.
-                clienteSeleccionado.Saldo += nuevaVenta.Total;
+                // The sale's unpaid balance (0 once the abono paid it) is added to the customer
+                // balance after the sale and any abono have been written.
+                clienteSeleccionado.Saldo += nuevaVenta.Saldo;
                 await App.Database.UpdateClienteAsync(clienteSeleccionado);
 
                 // 3. Guardar Detalles (Sin ID fijo)

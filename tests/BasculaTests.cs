@@ -1,20 +1,29 @@
 using Android.Hardware.Usb;
 using Microsoft.Maui.Storage;
 using Plugin.BLE;
+using Plugin.BLE.Abstractions;
 
 namespace MauiApp6.Tests;
 
 public class BasculaTests
 {
     [Fact]
-    public void PesoKunhongSeConectaYMuestraKilosOGramosHastaPerderLaConexion()
+    public void PesoKunhongSeConectaALaGuardadaYMuestraKilosOGramosHastaPerderLaConexion()
     {
-        var bascula = new BasculaKunhong();
+        var bascula = new BasculaKunhong("kunhong-02");
         using var s = new Sesion();
+        CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(new BasculaKunhong());
         CrossBluetoothLE.Radio.Adapter.PonerEnAlcance(bascula);
+        Preferences.Default.Set("BasculaGuardada", bascula.Name);
         s.App.Tocar("Configuración");
+        CrossBluetoothLE.Radio.State = BluetoothState.Off;
+        s.App.Tocar("Probar báscula KUNHONG");
+        Assert.Contains("Error de conexión: Bluetooth apagado.", s.Pantalla);
+        s.App.Atras();
+        CrossBluetoothLE.Radio.State = BluetoothState.On;
         s.App.Tocar("Probar báscula KUNHONG");
         Assert.Contains("Estado: ¡Conectado! Leyendo peso...", s.Pantalla);
+        Assert.Equal(DeviceState.Connected, bascula.State);
 
         bascula.MostrarPeso("250g");
         s.App.Esperar(50);
@@ -22,6 +31,11 @@ public class BasculaTests
         bascula.MostrarPeso("ST,+1.5Kg");
         s.App.Esperar(50);
         Assert.Contains("\n1.500\n", s.Pantalla);
+        s.App.Resultado(s.App.PaginaActual.Navigation.PushAsync(new ContentPage()));
+        s.App.Atras();
+        bascula.MostrarPeso("0.5Kg");
+        s.App.Esperar(50);
+        Assert.Contains("\n0.500\n", s.Pantalla);
 
         s.App.Atras();
         s.App.Tocar("Probar báscula KUNHONG");
@@ -44,8 +58,13 @@ public class BasculaTests
         s.App.Tocar("Configuración");
         s.App.Tocar("Configurar báscula");
         Assert.Contains("Báscula Vinculada Actualmente:\nNinguna", s.Pantalla);
-
+        CrossBluetoothLE.Radio.State = BluetoothState.Off;
         s.App.Tocar("ESCANEAR DISPOSITIVOS");
+        Assert.Equal("Error: Bluetooth apagado.", s.App.Alertas.Last());
+        s.App.Responder("OK");
+        CrossBluetoothLE.Radio.State = BluetoothState.On;
+
+        s.App.Tocar("BtnEscanear");
         Assert.Contains("(VOLVER A ESCANEAR)", s.Pantalla);
         Assert.Equal(2, s.Pantalla.Split('\n').Count(l => l.StartsWith("- ")));
         Assert.DoesNotContain("Impresora", s.Pantalla);

@@ -145,7 +145,7 @@ public class VentasTests
         Assert.Equal((1, 2m, 18m, 12m), (detalle.ProductoId, detalle.Cantidad, detalle.Precio, detalle.Costo));
         var abono = s.App.Resultado(App.Database.GetAbonosPendientesAsync()).Single();
         Assert.Equal((1, venta.Id, 36m), (abono.idEmpresa, abono.idVenta, abono.Abono));
-        Assert.Equal(36m, s.App.Resultado(App.Database.GetClientesAsync()).Single().Saldo);
+        Assert.Equal(0m, s.App.Resultado(App.Database.GetClientesAsync()).Single().Saldo);
 
         var ticket = impresora.Texto.Split('\n');
         Assert.Contains(ticket, l => l.Length == 48 && l.StartsWith("  2 x $18.00") && l.EndsWith("$36.00"));
@@ -175,6 +175,7 @@ public class VentasTests
         s.App.Responder("OK");
         Assert.Equal(24m, s.App.Resultado(App.Database.GetVentasPorFechaAsync(DateTime.Today)).Single().Saldo);
         Assert.Empty(s.App.Resultado(App.Database.GetAbonosPendientesAsync()));
+        Assert.Equal(24m, s.App.Resultado(App.Database.GetClientesAsync()).Single().Saldo);
     }
 
     [Fact]

@@ -101,7 +101,16 @@ namespace MauiApp6.Services
             _adapter.DeviceDiscovered += onDeviceDiscovered;
 
             // Iniciar el escaneo
-            await _adapter.StartScanningForDevicesAsync();
+            try
+            {
+                await _adapter.StartScanningForDevicesAsync();
+            }
+            catch (Exception ex)
+            {
+                EstadoCambiado?.Invoke(this, $"Error de conexión: {ex.Message}");
+            }
+            // The scan has ended: a scale that was not found leaves no handler for the next call.
+            _adapter.DeviceDiscovered -= onDeviceDiscovered;
         }
 
         private async Task IniciarLecturaAsync(string modelo)

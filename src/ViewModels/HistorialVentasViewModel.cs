@@ -39,7 +39,10 @@ public partial class HistorialVentasViewModel : ObservableObject
     {
         // Rows come back in database order, so sorting by Fecha here is what puts the newest sale
         // first.
-        var ventas = await App.Database.GetVentasPorFechaAsync(FechaConsulta);
+        var fecha = FechaConsulta;
+        var ventas = await App.Database.GetVentasPorFechaAsync(fecha);
+        // A later date change started its own reload; this older answer is dropped.
+        if (fecha != FechaConsulta) return;
 
         ListaVentas.Clear();
         foreach (var venta in ventas.OrderByDescending(x => x.Fecha))
@@ -62,6 +65,8 @@ public partial class HistorialVentasViewModel : ObservableObject
         HayVentaSeleccionada = true;
 
         var detalles = await App.Database.ObtenerDetallesPorVentasIdAsync(venta.Id);
+        // Another sale chosen meanwhile shows its own items.
+        if (VentaSeleccionada != venta) return;
 
         DetallesVentaSeleccionada.Clear();
         foreach (var detalle in detalles)

@@ -1,6 +1,6 @@
 // Stand-in for Plugin.BLE's CrossBluetoothLE and its adapter: a simulated radio. The host or a test puts
-// simulated devices in range (and pairs them); scans find them, connections reach them, and a device taken
-// out of range while connected reports a lost connection.
+// simulated devices in range (and pairs them); scans find them while the radio is on, connections reach
+// them, and a device taken out of range while connected reports a lost connection.
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
@@ -70,6 +70,8 @@ namespace Plugin.BLE
 
         public async Task StartScanningForDevicesAsync(Guid[]? serviceUuids = null, CancellationToken cancellationToken = default)
         {
+            if (CrossBluetoothLE.Radio.State != BluetoothState.On)
+                throw new InvalidOperationException("Bluetooth apagado.");
             var parar = CancellationTokenSource.CreateLinkedTokenSource(_parar.Token, cancellationToken);
             Interlocked.Increment(ref _escaneos);
             try

@@ -59,11 +59,19 @@ public partial class ConfigurarBasculaPage : ContentPage
         _adapter.DeviceDiscovered -= OnDispositivoDescubierto;
         _adapter.DeviceDiscovered += OnDispositivoDescubierto;
 
-        await _adapter.StartScanningForDevicesAsync();
-        // The scan runs a fixed 5000 ms (5 s) before stopping, and the button stays disabled the
-        // whole time, so scans cannot overlap.
-        await Task.Delay(5000); 
-        await _adapter.StopScanningForDevicesAsync();
+        try
+        {
+            // The adapter's scan runs until stopped, so it is not awaited before the 5000 ms (5 s)
+            // wait. The button stays disabled the whole time, so scans cannot overlap.
+            var escaneo = _adapter.StartScanningForDevicesAsync();
+            await Task.Delay(5000); 
+            await _adapter.StopScanningForDevicesAsync();
+            await escaneo;
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Error", ex.Message, "OK");
+        }
         
         BtnEscanear.Text = "VOLVER A ESCANEAR";
         BtnEscanear.IsEnabled = true;
@@ -76,13 +84,13 @@ public partial class ConfigurarBasculaPage : ContentPage
         // Unnamed devices are skipped; the name must contain "KUNHONG" in any letter case.
         if (!string.IsNullOrEmpty(nombre) && nombre.Contains("KUNHONG", StringComparison.OrdinalIgnoreCase))
         {
-            // Duplicate check by Id, since the same device is reported again during one scan. The
-            // add is posted to the main thread, so two reports arriving close together can both
-            // pass this check before either is added.
-            if (!DispositivosEncontrados.Any(d => d.Id == a.Device.Id))
+            // Duplicate check by Id, since the same device is reported again during one scan. Check
+            // and add both run on the main thread, so two close reports cannot both pass.
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                MainThread.BeginInvokeOnMainThread(() => DispositivosEncontrados.Add(a.Device));
-            }
+                if (!DispositivosEncontrados.Any(d => d.Id == a.Device.Id))
+                    DispositivosEncontrados.Add(a.Device);
+            });
         }
     }
 
@@ -140,6 +148,7 @@ public partial class ConfigurarBasculaPage : ContentPage
         base.OnDisappearing();
         
         // Limpieza de eventos al salir
+        _adapter.DeviceDiscovered -= OnDispositivoDescubierto;
         _basculaService.EstadoCambiado -= OnEstadoCambiado;
         _basculaService.PesoRecibido -= OnPesoRecibido;
     }

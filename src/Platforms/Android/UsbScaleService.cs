@@ -134,9 +134,9 @@ namespace MauiApp6.Platforms.Android
                     var sbNumero = new System.Text.StringBuilder();
                     foreach (var b in bytesRecolectados)
                     {
-                        // Keeps only ASCII digits and '.', so units, spaces, status letters and
-                        // any minus sign are discarded; a reply like "  12.50 g" becomes "12.50".
-                        if ((b >= 48 && b <= 57) || b == 46)
+                        // Keeps only ASCII digits, '.' and a minus sign, so units, spaces and status
+                        // letters are discarded; a reply like "  -12.50 g" becomes "-12.50".
+                        if ((b >= 48 && b <= 57) || b == 46 || b == 45)
                         {
                             sbNumero.Append((char)b);
                         }
@@ -153,9 +153,9 @@ namespace MauiApp6.Platforms.Android
                         OnPesoRecibido?.Invoke(this, peso);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // Silenciar error
+                    OnError?.Invoke(this, "Error de lectura: " + ex.Message);
                 }
             });
         }
