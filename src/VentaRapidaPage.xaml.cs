@@ -52,11 +52,11 @@ public partial class VentaRapidaPage : ContentPage
     /// <summary>True while a charge runs, so a second tap does not charge twice.</summary>
     private bool IsLoading { get; set; }
 
-    private double _ventasPorSegundo = 0;
+    private double _avancePorTick = 0;
     /// <summary>
     /// There are 6 tiles per page, matching Span="6" in the product grid.
     /// </summary>
-    private double _ventasPorPagina = 6; // 20% de 30
+    private int _productosPorPagina = 6; // 20% de 30
     private CancellationTokenSource _cts = new CancellationTokenSource();
 
     /// <summary>
@@ -176,12 +176,12 @@ public partial class VentaRapidaPage : ContentPage
 
             // Advance per 50 ms tick. With 6 per page: 6 × 0.050 / 15 = 0.02 positions per tick,
             // or 0.4 per second, so a full page of 6 scrolls past in 15 seconds.
-            _ventasPorSegundo = (_ventasPorPagina * 0.050) / 15.0;
+            _avancePorTick = (_productosPorPagina * 0.050) / 15.0;
 
             // Products that left the window are taken off, so only the current page is shown.
-            var ventana = Enumerable.Range(0, (int)_ventasPorPagina).Select(i => _catalogoProductos[((int)_inicioCarrusel + i) % _catalogoProductos.Count]).ToList();
+            var ventana = Enumerable.Range(0, _productosPorPagina).Select(i => _catalogoProductos[((int)_inicioCarrusel + i) % _catalogoProductos.Count]).ToList();
             foreach (var fuera in _productosVisibles.Except(ventana).ToList()) _productosVisibles.Remove(fuera);
-            for (int i = 0; i < _ventasPorPagina; i++)
+            for (int i = 0; i < _productosPorPagina; i++)
             {
                 // The int cast drops the fractional part of the start, so the visible window moves
                 // one whole product at a time while _inicioCarrusel creeps forward. The modulo
@@ -194,7 +194,7 @@ public partial class VentaRapidaPage : ContentPage
             }
 
             // The modulo keeps the start within 0 to Count, so it cannot grow without bound.
-            _inicioCarrusel = (_inicioCarrusel + _ventasPorSegundo) % _catalogoProductos.Count;
+            _inicioCarrusel = (_inicioCarrusel + _avancePorTick) % _catalogoProductos.Count;
         };
         timer.Start();
     }
