@@ -136,7 +136,7 @@ namespace MauiApp6.Platforms.Android
                     {
                         // Keeps only ASCII digits, '.' and a minus sign, so units, spaces and status
                         // letters are discarded; a reply like "  -12.50 g" becomes "-12.50".
-                        if ((b >= 48 && b <= 57) || b == 46 || b == 45)
+                        if ((b >= '0' && b <= '9') || b == '.' || b == '-')
                         {
                             sbNumero.Append((char)b);
                         }
