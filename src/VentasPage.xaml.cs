@@ -61,8 +61,7 @@ namespace MauiApp6
             _servicioImpresion = services.GetService<ServicioImpresionTickets>();
             _servicioImpresion58mm = services.GetService<ServicioImpresionTickets58mm>();
             _basculaService = basculaService;
-            var databaseService = Application.Current.Handler.MauiContext.Services.GetService<DatabaseService>();
-                _viewModel = new VentasTouchViewModel(databaseService);
+            _viewModel = new VentasTouchViewModel(services.GetService<DatabaseService>());
             
             // 2. --- SEGUNDO: CONFIGURAR BINDINGCONTEXT ---
             this.BindingContext = _viewModel;
@@ -292,8 +291,7 @@ namespace MauiApp6
 
         private async void OnEliminarProductoInvoked(object sender, EventArgs e)
         {
-            var swipeItem = sender as SwipeItem; 
-            var itemAEliminar = (swipeItem as MenuItem)?.CommandParameter as VentasDetalle;
+            var itemAEliminar = (sender as SwipeItem)?.CommandParameter as VentasDetalle;
 
             if (itemAEliminar != null)
             {
@@ -309,8 +307,7 @@ namespace MauiApp6
 
         private async void OnModificarProductoInvoked(object sender, EventArgs e)
         {
-            var swipeItem = sender as SwipeItem;
-            var itemAModificar = (swipeItem as MenuItem)?.CommandParameter as VentasDetalle;
+            var itemAModificar = (sender as SwipeItem)?.CommandParameter as VentasDetalle;
 
             if (itemAModificar != null)
             {

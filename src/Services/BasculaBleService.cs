@@ -134,8 +134,7 @@ namespace MauiApp6.Services
                 }
 
                 var service = await _dispositivoConectado!.GetServiceAsync(serviceUuid);
-                var characteristic = await service.GetCharacteristicAsync(charUuid);
-                _caracteristicaActiva = characteristic;
+                _caracteristicaActiva = await service.GetCharacteristicAsync(charUuid);
 
                 if (_caracteristicaActiva != null)
                 {
@@ -146,11 +145,11 @@ namespace MauiApp6.Services
 
                         // Takes the first number in the text, with an optional sign. For example,
                         // "0.20Kg" gives 0.20 and "200g" gives 200.
-                        var match = System.Text.RegularExpressions.Regex.Match(datosRaw, @"[-+]?\d*\.?\d+");
+                        var match = Regex.Match(datosRaw, @"[-+]?\d*\.?\d+");
 
                         // InvariantCulture makes '.' the decimal separator whatever the device
                         // locale is.
-                        if (match.Success && decimal.TryParse(match.Value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out decimal valorExtraido))
+                        if (match.Success && decimal.TryParse(match.Value, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal valorExtraido))
                         {
                             decimal pesoKg;
 

@@ -140,8 +140,7 @@ public class VentasTouchViewModel : BindableObject
                             // FromStream calls the factory each time the picture is read, so it
                             // must return a new stream over the bytes rather than one shared
                             // stream.
-                            byte[] localData = imgData;
-                            p.ImgSource = ImageSource.FromStream(() => new MemoryStream(localData));
+                            p.ImgSource = ImageSource.FromStream(() => new MemoryStream(imgData));
                         }
                     }
                 }
@@ -164,8 +163,7 @@ public class VentasTouchViewModel : BindableObject
                     {
                         if (imgData != null && imgData.Length > 0)
                         {
-                            byte[] localData = imgData;
-                            linea.ImgSource = ImageSource.FromStream(() => new MemoryStream(localData));
+                            linea.ImgSource = ImageSource.FromStream(() => new MemoryStream(imgData));
                         }
                     }
                 }

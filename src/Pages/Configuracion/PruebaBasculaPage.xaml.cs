@@ -20,7 +20,7 @@ namespace MauiApp6.Pages.Configuracion
             {
                 // Service events may fire off the UI thread, and lblPeso may only be changed on
                 // the main thread, so every handler marshals through BeginInvokeOnMainThread.
-                MainThread.BeginInvokeOnMainThread(async () =>
+                MainThread.BeginInvokeOnMainThread(() =>
                 {
                     // F3 shows three decimals, e.g. 1.5 becomes "1.500 kg".
                     lblPeso.Text = $"{peso:F3} kg";
